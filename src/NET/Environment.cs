@@ -13,7 +13,7 @@ namespace Calsanix
             {
                 Type EnvType = typeof(Environment);
                 string CodeBase = EnvType.Assembly.CodeBase;
-                CodeBase = Regex.Replace(CodeBase, @"file:///", "");
+                CodeBase = Regex.Replace(CodeBase, @"file://", "");
 
                 AssemblyName Name = AssemblyName.GetAssemblyName(CodeBase);
                 Version Ver = Name.Version;

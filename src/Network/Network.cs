@@ -319,6 +319,7 @@ namespace Calsanix.Network
         {
             try
             {
+                Worker.Shutdown(SocketShutdown.Both);
                 Worker.Close();
             }
             catch (Exception CloseException)
