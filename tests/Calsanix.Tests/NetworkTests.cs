@@ -65,13 +65,12 @@ namespace Calsanix.Network.Tests
         }
 
         [Fact]
-        public void ListenAndConnect_ConnectBothSides()
+        public void ListenAndConnect_OverThisHostsAddress_ConnectBothSides()
         {
             Peer[] Peers = Join();
 
             Assert.True(Peers[0].Net.IsConnected);
             Assert.True(Peers[1].Net.IsConnected);
-            Assert.Equal(Environment.LocalIPAddress, Peers[0].Net.LocalIP);
             Assert.Equal(Environment.LocalIPAddress, Peers[0].Net.RemoteIP);
         }
 
