@@ -177,13 +177,13 @@ namespace Calsanix.Network
 
                 Worker.BeginReceive(Buffer, 0, 1024, 0, new AsyncCallback(OnReceive), null);
 
-                Connected(new Network(), ConnectedE);
+                Connected?.Invoke(new Network(), ConnectedE);
             }
             catch (Exception OnAcceptException)
             {
                 AsyncExceptionHappenedEventArgs AsyncExceptionHappenedE = new AsyncExceptionHappenedEventArgs(OnAcceptException.Message, AsyncExceptionType.CouldNotConnect);
 
-                AsyncExceptionHappened(new Network(), AsyncExceptionHappenedE);
+                AsyncExceptionHappened?.Invoke(new Network(), AsyncExceptionHappenedE);
             }
         }
         #endregion
@@ -222,13 +222,13 @@ namespace Calsanix.Network
 
                 Worker.BeginReceive(Buffer, 0, 1024, 0, new AsyncCallback(OnReceive), null);
 
-                Connected(new Network(), ConnectedE);
+                Connected?.Invoke(new Network(), ConnectedE);
             }
             catch (Exception OnConnectException)
             {
                 AsyncExceptionHappenedEventArgs AsyncExceptionHappenedE = new AsyncExceptionHappenedEventArgs(OnConnectException.Message, AsyncExceptionType.CouldNotConnect);
 
-                AsyncExceptionHappened(new Network(), AsyncExceptionHappenedE);
+                AsyncExceptionHappened?.Invoke(new Network(), AsyncExceptionHappenedE);
             }
         }
 
@@ -243,6 +243,9 @@ namespace Calsanix.Network
                 if (ReceivedDateBytes > 0)
                 {
                     int ValidDateBytes = ((ReceivedDateBytes + NumByteLeft) & 0x7FFFFFFE);
+                    //サロゲートペアの前半は次の受信まで残す
+                    if (ValidDateBytes > 0 && (Buffer[ValidDateBytes - 1] & 0xFC) == 0xD8)
+                        ValidDateBytes -= 2;
                     Message += Encoding.Unicode.GetString(Buffer, 0, ValidDateBytes);
 
                     int LastLineIndex = Message.LastIndexOf('\n');
@@ -258,7 +261,7 @@ namespace Calsanix.Network
                     NumByteLeft = ReceivedDateBytes + NumByteLeft - ValidDateBytes;
 
                     if (NumByteLeft > 0)
-                        Buffer[0] = Buffer[ValidDateBytes];
+                        Array.Copy(Buffer, ValidDateBytes, Buffer, 0, NumByteLeft);
 
                     Worker.BeginReceive(Buffer, NumByteLeft, 1024 - NumByteLeft, 0, new AsyncCallback(OnReceive), null);
                 }
@@ -275,13 +278,13 @@ namespace Calsanix.Network
 
                 StringReceivedEventArgs StringReceivedE = new StringReceivedEventArgs(ReceivedDate);
 
-                StringReceived(new Network(), StringReceivedE);
+                StringReceived?.Invoke(new Network(), StringReceivedE);
             }
             catch (Exception OnReceiveException)
             {
                 AsyncExceptionHappenedEventArgs AsyncExceptionHappenedE = new AsyncExceptionHappenedEventArgs(OnReceiveException.Message, AsyncExceptionType.CouldNotReceive);
 
-                AsyncExceptionHappened(new Network(), AsyncExceptionHappenedE);
+                AsyncExceptionHappened?.Invoke(new Network(), AsyncExceptionHappenedE);
             }
         }
         #endregion
@@ -310,7 +313,7 @@ namespace Calsanix.Network
             {
                 AsyncExceptionHappenedEventArgs AsyncExceptionHappenedE = new AsyncExceptionHappenedEventArgs(OnSendException.Message, AsyncExceptionType.CouldNotSend);
 
-                AsyncExceptionHappened(new Network(), AsyncExceptionHappenedE);
+                AsyncExceptionHappened?.Invoke(new Network(), AsyncExceptionHappenedE);
             }
         }
         #endregion
@@ -319,7 +322,8 @@ namespace Calsanix.Network
         {
             try
             {
-                Worker.Shutdown(SocketShutdown.Both);
+                if (IsConnected)
+                    Worker.Shutdown(SocketShutdown.Both);
                 Worker.Close();
             }
             catch (Exception CloseException)

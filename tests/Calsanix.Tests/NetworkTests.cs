@@ -97,6 +97,7 @@ namespace Calsanix.Network.Tests
             Assert.Empty(Peers[0].Errors);
             Assert.False(Peers[0].Net.IsConnected);
             Assert.False(Peers[1].Net.IsConnected);
+            Peers[0].Net.Close();
         }
 
         [Fact]
@@ -108,16 +109,33 @@ namespace Calsanix.Network.Tests
             Raw.Connect(Environment.LocalIPAddress, Listener.Net.LocalPort);
             Assert.True(Listener.Connected.Wait(WaitMilliseconds));
             NetworkStream Stream = Raw.GetStream();
-            byte[] Bytes = Encoding.Unicode.GetBytes("あい\nう");
+            byte[] Bytes = Encoding.Unicode.GetBytes("あ😀\nう");
 
-            // 文字の途中、行の途中で分けて書く
-            Stream.Write(Bytes, 0, 3);
+            // サロゲートペアの途中、文字の途中、行の途中で分けて書く
+            Stream.Write(Bytes, 0, 5);
             Thread.Sleep(200);
-            Stream.Write(Bytes, 3, Bytes.Length - 3);
-            Assert.Equal("あい", Listener.NextReceived());
+            Stream.Write(Bytes, 5, Bytes.Length - 5);
+            Assert.Equal("あ😀", Listener.NextReceived());
 
             Raw.Close();
             Assert.Equal("う", Listener.NextReceived());
+        }
+
+        [Fact]
+        public void Listen_WithNoHandlers_AcceptsAndSends()
+        {
+            Network Net = new Network();
+            Net.LocalPort = FreePort();
+            Net.Listen();
+            TcpClient Raw = new TcpClient();
+            Raw.ReceiveTimeout = WaitMilliseconds;
+            Raw.Connect(Environment.LocalIPAddress, Net.LocalPort);
+            Assert.True(SpinWait.SpinUntil(() => Net.IsConnected, WaitMilliseconds));
+
+            Net.Send("a");
+            byte[] Bytes = new byte[4];
+            Raw.GetStream().ReadExactly(Bytes, 0, 4);
+            Assert.Equal("a\n", Encoding.Unicode.GetString(Bytes));
         }
 
         [Fact]
