@@ -26,12 +26,12 @@ namespace Calsanix
             string StrIPAddr = Address.ToString();
 
             char[] Delimiter = { '.' };
-            string[] DevidedAddr = StrIPAddr.Split(Delimiter);
+            string[] DividedAddr = StrIPAddr.Split(Delimiter);
             byte[] IPnum = new byte[4];
 
             for (byte i = 0; i <= 3; i++)
             {
-                IPnum[i] = System.Convert.ToByte(DevidedAddr[i]);
+                IPnum[i] = System.Convert.ToByte(DividedAddr[i]);
             }
 
             if (IPnum[0] == 10)

@@ -16,9 +16,9 @@ namespace Calsanix.Network
     {
         private string PropReceivedString;
         
-        public StringReceivedEventArgs(string date)
+        public StringReceivedEventArgs(string data)
         {
-            PropReceivedString = date;
+            PropReceivedString = data;
         }
 
         public string ReceivedString
@@ -236,39 +236,39 @@ namespace Calsanix.Network
         {
             try
             {
-                int ReceivedDateBytes = Worker.EndReceive(ar);
-                string ReceivedDate = "";
+                int ReceivedDataBytes = Worker.EndReceive(ar);
+                string ReceivedData = "";
                 bool CanSendToUI = false;
 
-                if (ReceivedDateBytes > 0)
+                if (ReceivedDataBytes > 0)
                 {
-                    int ValidDateBytes = ((ReceivedDateBytes + NumByteLeft) & 0x7FFFFFFE);
+                    int ValidDataBytes = ((ReceivedDataBytes + NumByteLeft) & 0x7FFFFFFE);
                     //サロゲートペアの前半は次の受信まで残す
-                    if (ValidDateBytes > 0 && (Buffer[ValidDateBytes - 1] & 0xFC) == 0xD8)
-                        ValidDateBytes -= 2;
-                    Message += Encoding.Unicode.GetString(Buffer, 0, ValidDateBytes);
+                    if (ValidDataBytes > 0 && (Buffer[ValidDataBytes - 1] & 0xFC) == 0xD8)
+                        ValidDataBytes -= 2;
+                    Message += Encoding.Unicode.GetString(Buffer, 0, ValidDataBytes);
 
                     int LastLineIndex = Message.LastIndexOf('\n');
 
                     if (LastLineIndex >= 0)
                     {
-                        ReceivedDate = Message.Substring(0, LastLineIndex);
-                        ReceivedDate = ReceivedDate.Replace("\n", "\r\n");
+                        ReceivedData = Message.Substring(0, LastLineIndex);
+                        ReceivedData = ReceivedData.Replace("\n", "\r\n");
                         Message = Message.Remove(0, LastLineIndex + 1);
                         CanSendToUI = true;
                     }
 
-                    NumByteLeft = ReceivedDateBytes + NumByteLeft - ValidDateBytes;
+                    NumByteLeft = ReceivedDataBytes + NumByteLeft - ValidDataBytes;
 
                     if (NumByteLeft > 0)
-                        Array.Copy(Buffer, ValidDateBytes, Buffer, 0, NumByteLeft);
+                        Array.Copy(Buffer, ValidDataBytes, Buffer, 0, NumByteLeft);
 
                     Worker.BeginReceive(Buffer, NumByteLeft, 1024 - NumByteLeft, 0, new AsyncCallback(OnReceive), null);
                 }
                 else
                 {
                     if (Message != null && Message.Length > 0)
-                        ReceivedDate = Message;
+                        ReceivedData = Message;
                     CanSendToUI = true;
                     Worker.Close();
                 }
@@ -276,7 +276,7 @@ namespace Calsanix.Network
                 if (!(CanSendToUI))
                     return;
 
-                StringReceivedEventArgs StringReceivedE = new StringReceivedEventArgs(ReceivedDate);
+                StringReceivedEventArgs StringReceivedE = new StringReceivedEventArgs(ReceivedData);
 
                 StringReceived?.Invoke(new Network(), StringReceivedE);
             }
@@ -290,16 +290,16 @@ namespace Calsanix.Network
         #endregion
 
         #region Send
-        public void Send(string date)
+        public void Send(string data)
         {
             try
             {
-                byte[] Array = Encoding.Unicode.GetBytes((date + "\n"));
-                Worker.BeginSend(Array, 0, Array.Length, 0, new AsyncCallback(OnSend), this);
+                byte[] DataBytes = Encoding.Unicode.GetBytes(data + "\n");
+                Worker.BeginSend(DataBytes, 0, DataBytes.Length, 0, new AsyncCallback(OnSend), this);
             }
-            catch (Exception Exception)
+            catch (Exception SendException)
             {
-                throw new CouldNotSendException(Exception.Message);
+                throw new CouldNotSendException(SendException.Message);
             }
         }
 
