@@ -175,7 +175,7 @@ namespace Calsanix.Network
 
                 PropRemoteIP = ((IPEndPoint)Worker.RemoteEndPoint).Address;
 
-                Worker.BeginReceive(Buffer, 0, 1024, 0, new AsyncCallback(OnReceive), null);
+                Worker.BeginReceive(Buffer, 0, Buffer.Length, SocketFlags.None, new AsyncCallback(OnReceive), null);
 
                 Connected?.Invoke(new Network(), ConnectedE);
             }
@@ -220,7 +220,7 @@ namespace Calsanix.Network
 
                 PropRemoteIP = ((IPEndPoint)Worker.RemoteEndPoint).Address;
 
-                Worker.BeginReceive(Buffer, 0, 1024, 0, new AsyncCallback(OnReceive), null);
+                Worker.BeginReceive(Buffer, 0, Buffer.Length, SocketFlags.None, new AsyncCallback(OnReceive), null);
 
                 Connected?.Invoke(new Network(), ConnectedE);
             }
@@ -263,7 +263,7 @@ namespace Calsanix.Network
                     if (NumByteLeft > 0)
                         Array.Copy(Buffer, ValidDataBytes, Buffer, 0, NumByteLeft);
 
-                    Worker.BeginReceive(Buffer, NumByteLeft, 1024 - NumByteLeft, 0, new AsyncCallback(OnReceive), null);
+                    Worker.BeginReceive(Buffer, NumByteLeft, Buffer.Length - NumByteLeft, SocketFlags.None, new AsyncCallback(OnReceive), null);
                 }
                 else
                 {
@@ -295,7 +295,7 @@ namespace Calsanix.Network
             try
             {
                 byte[] DataBytes = Encoding.Unicode.GetBytes(data + "\n");
-                Worker.BeginSend(DataBytes, 0, DataBytes.Length, 0, new AsyncCallback(OnSend), this);
+                Worker.BeginSend(DataBytes, 0, DataBytes.Length, SocketFlags.None, new AsyncCallback(OnSend), this);
             }
             catch (Exception SendException)
             {
