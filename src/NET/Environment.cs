@@ -11,13 +11,11 @@ namespace Calsanix
         {
             get
             {
-                Type EnvType = typeof(Environment);
-                string CodeBase = EnvType.Assembly.CodeBase;
+                string CodeBase = typeof(Environment).Assembly.CodeBase;
                 CodeBase = Regex.Replace(CodeBase, @"file://", "");
 
                 AssemblyName Name = AssemblyName.GetAssemblyName(CodeBase);
-                Version Ver = Name.Version;
-                return Ver;
+                return Name.Version;
             }
         }
 

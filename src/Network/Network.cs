@@ -273,7 +273,7 @@ namespace Calsanix.Network
                     Worker.Close();
                 }
 
-                if (!(CanSendToUI))
+                if (!CanSendToUI)
                     return;
 
                 StringReceivedEventArgs StringReceivedE = new StringReceivedEventArgs(ReceivedData);
